@@ -22,4 +22,13 @@ namespace DorreZo
         [DispId(4)]
         int FindTheUniversalControl(int ID);
         }
+
+    /// <summary>
+    /// Event source of GlobCom. GlobCom raises no event, so it has no members.
+    /// </summary>
+    [Guid("6D3A2F41-8C57-4E0B-9A1D-2B7E5C903F16")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface SelnovikMTCEvents
+    {
+    }
 }
