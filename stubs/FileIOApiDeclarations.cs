@@ -1,5 +1,4 @@
 // Stand-in for the Windows HID API (kernel32 file calls) and the controller behind it; no Windows here.
-using System.Runtime.InteropServices;
 
 namespace HID_Test_Application
 {
@@ -16,12 +15,8 @@ namespace HID_Test_Application
         public const int FILE_FLAG_OVERLAPPED = 0x40000000;
         public const int INVALID_HANDLE_VALUE = -1;
 
-        [StructLayout(LayoutKind.Sequential)]
         public struct SECURITY_ATTRIBUTES
         {
-            public int nLength;
-            public int lpSecurityDescriptor;
-            public int bInheritHandle;
         }
 
         /// <summary>

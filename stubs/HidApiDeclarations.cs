@@ -1,6 +1,5 @@
 // Stand-in for the Windows HID API (hid.dll) and the controller behind it; no Windows here.
 using System;
-using System.Runtime.InteropServices;
 
 namespace HID_Test_Application
 {
@@ -14,13 +13,11 @@ namespace HID_Test_Application
         /// </summary>
         internal static readonly Guid HidGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
 
-        [StructLayout(LayoutKind.Sequential)]
         public struct HIDD_ATTRIBUTES
         {
             public int Size;
             public short VendorID;
             public short ProductID;
-            public short VersionNumber;
         }
 
         public struct HIDP_CAPS
