@@ -26,9 +26,7 @@ namespace HID_Test_Application
 
         public bool GetNumberOfInputBuffers(int hidDeviceObject, ref int numberOfInputBuffers)
         {
-            if (UniControl.Behind(hidDeviceObject) == null) return false;
-            numberOfInputBuffers = UniControl.InputBuffers;
-            return true;
+            return UniControl.Behind(hidDeviceObject) != null;
         }
 
         /// <summary>

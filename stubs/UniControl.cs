@@ -12,7 +12,6 @@ namespace HID_Test_Application
     {
         public const short VendorID = 1003;
         internal const short ReportLength = 9;
-        internal const int InputBuffers = 32;
 
         /// <summary>
         /// The plugged controllers; the one with ID 0 is plugged from the start.

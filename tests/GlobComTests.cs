@@ -60,28 +60,19 @@ namespace DorreZo.Tests
                 UniControl.Plugged.Insert(0, controller);
             }
 
+            // Sends one command that the controller answers with the given raw answers.
+            System.Func<string[], string> answeredWith = raw =>
+            {
+                foreach (string answer in raw) controller.RawAnswers.Enqueue(answer);
+                globCom.WriteOnly("1STT350");
+                return globCom.ReadSync();
+            };
             // "OK" has CRC-8 0xCF, so 'x' is a bad checksum.
-            controller.RawAnswers.Enqueue("OKx");
-            globCom.WriteOnly("1STT350");
-            Assert.Equal("1STT350", globCom.ReadSync());
-
-            controller.RawAnswers.Enqueue("OKx");
-            controller.RawAnswers.Enqueue("OKx");
-            globCom.WriteOnly("1STT350");
-            Assert.Equal("ErrD1llCRC", globCom.ReadSync());
-
-            controller.RawAnswers.Enqueue("");
-            controller.RawAnswers.Enqueue("");
-            globCom.WriteOnly("1STT350");
-            Assert.Equal("ErrD1llNoreply", globCom.ReadSync());
-
-            controller.RawAnswers.Enqueue("7abc");
-            globCom.WriteOnly("1STT350");
-            Assert.Equal("7ab", globCom.ReadSync());
-
-            controller.RawAnswers.Enqueue("mtcDllErrorTO");
-            globCom.WriteOnly("1STT350");
-            Assert.Equal("mtcDllErrorT", globCom.ReadSync());
+            Assert.Equal("1STT350", answeredWith(new[] { "OKx" }));
+            Assert.Equal("ErrD1llCRC", answeredWith(new[] { "OKx", "OKx" }));
+            Assert.Equal("ErrD1llNoreply", answeredWith(new[] { "", "" }));
+            Assert.Equal("7ab", answeredWith(new[] { "7abc" }));
+            Assert.Equal("mtcDllErrorT", answeredWith(new[] { "mtcDllErrorTO" }));
         }
 
         [Fact]
