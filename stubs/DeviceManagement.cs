@@ -26,10 +26,7 @@ namespace HID_Test_Application
         /// </summary>
         public bool RegisterForDeviceNotifications(string devicePathName, Guid classGuid, ref IntPtr deviceNotificationHandle)
         {
-            UniControl device = UniControl.Plugged.Find(d => d.Path == devicePathName);
-            if (device == null || classGuid != HidApiDeclarations.HidGuid) return false;
-            deviceNotificationHandle = new IntPtr(device.ProductID);
-            return true;
+            return classGuid == HidApiDeclarations.HidGuid && UniControl.Plugged.Exists(d => d.Path == devicePathName);
         }
     }
 }
