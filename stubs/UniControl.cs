@@ -82,7 +82,6 @@ namespace HID_Test_Application
                 Send(RawAnswers.Dequeue());
                 return;
             }
-            if (command.Length == 0) return;
             string text = command.Substring(0, command.Length - 1);
             if (command[command.Length - 1] == Checksum(text)) Send(text + Checksum(text));
         }
