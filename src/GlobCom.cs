@@ -97,6 +97,7 @@ namespace DorreZo
             int productId = 8227 + ID;
             int returnvalue = 0;
             localDeviceID = ID;
+            _MyDeviceDetected = false;
 
 
             FileIOApiDeclarations.SECURITY_ATTRIBUTES sa;
@@ -333,7 +334,8 @@ namespace DorreZo
 
         /// <summary>
         /// Polls for about 500 ms. On no reply, a checksum mismatch or a throwing check, it resends
-        /// localMSG once and recurses. A second failure returns an error string and resets bResend.
+        /// localMSG once and recurses. A second failure returns an error string; it and a passed
+        /// check reset bResend.
         /// </summary>
         public string ReadSync()
         {
@@ -411,7 +413,7 @@ namespace DorreZo
 
             if (CRCcheck)
             {
-
+                bResend = false;
                 // Trailing padding goes first, then the checksum char. Example: "OK" plus checksum
                 // plus NULs returns "OK".
                 string CleanReply = _wholeReply.Replace('\0', '#').TrimEnd('#');
@@ -420,6 +422,9 @@ namespace DorreZo
             }
             else
             {
+                FileIOApiDeclarations.CloseHandle(_HIDHandle);
+                FileIOApiDeclarations.CloseHandle(_ReadHandle);
+                FileIOApiDeclarations.CloseHandle(_WriteHandle);
                 FindTheUniversalControl(localDeviceID);
 
                 if (bResend) 

@@ -69,6 +69,8 @@ namespace DorreZo.Tests
             };
             // "OK" has CRC-8 0xCF, so 'x' is a bad checksum.
             Assert.Equal("1STT350", answeredWith(new[] { "OKx" }));
+            // A resend that succeeded leaves the next command its own resend.
+            Assert.Equal("1STT350", answeredWith(new[] { "OKx" }));
             Assert.Equal("ErrD1llCRC", answeredWith(new[] { "OKx", "OKx" }));
             Assert.Equal("ErrD1llNoreply", answeredWith(new[] { "", "" }));
             Assert.Equal("7ab", answeredWith(new[] { "7abc" }));
