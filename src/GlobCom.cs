@@ -28,7 +28,7 @@ namespace DorreZo
         private bool _MyDeviceDetected = new bool();
         private string _MyDevicePathName;
         private string _wholeReply;
-        private bool _griechished;
+        private bool _replyFinished;
         private int localDeviceID;
         /// <summary>
         /// Shared by WriteOnly and CheckCRC, and each reseeds it to 0xA1 before use.
@@ -55,7 +55,7 @@ namespace DorreZo
         {
             FindTheUniversalControl(localDeviceID);
             timerTimeout.Enabled = false;
-            _griechished = true;
+            _replyFinished = true;
             timerTimeout.Interval = 5000;
             if (bResend) 
             {
@@ -278,7 +278,7 @@ namespace DorreZo
             {
                 _wholeReply += recData;
                 timerTimeout.Enabled = false;
-                _griechished = true;
+                _replyFinished = true;
             }
         }
 
@@ -341,7 +341,7 @@ namespace DorreZo
         {
             _wholeReply = "";
             Stopwatch sw = Stopwatch.StartNew();
-            _griechished = false;
+            _replyFinished = false;
             do
             {
                 byte[] inputReportBuffer = new byte[(int)_TTHID.Capabilities.InputReportByteLength];
@@ -356,9 +356,9 @@ namespace DorreZo
                     WriteToGlobString(receivedData);
                 }
             }
-            while (!(_griechished || (sw.ElapsedMilliseconds > 500)));
+            while (!(_replyFinished || (sw.ElapsedMilliseconds > 500)));
 
-            _griechished = false;
+            _replyFinished = false;
 
 
             // Eight NULs means one empty report came back, which counts as no reply.
