@@ -92,7 +92,7 @@ namespace DorreZo
             string[] devicePathName = new string[128];
 
             int Count;
-            int iUsagePage = 32;
+            int numberOfInputBuffers = 32;
             int vendorId = 1003;
             int productId = 8227 + ID;
             int returnvalue = 0;
@@ -169,7 +169,7 @@ namespace DorreZo
                 {
                     _TTHID.GetHIDUsage(_TTHID.Capabilities);
 
-                    _TTHID.GetNumberOfInputBuffers(_HIDHandle, ref iUsagePage);
+                    _TTHID.GetNumberOfInputBuffers(_HIDHandle, ref numberOfInputBuffers);
                     // Reads use an overlapped handle and writes a synchronous one. The write
                     // handle is opened only if the read handle opened.
                     _ReadHandle = FileIOApiDeclarations.CreateFile(_MyDevicePathName, FileIOApiDeclarations.GENERIC_READ, FileIOApiDeclarations.FILE_SHARE_READ | FileIOApiDeclarations.FILE_SHARE_WRITE, ref sa, FileIOApiDeclarations.OPEN_EXISTING, FileIOApiDeclarations.FILE_FLAG_OVERLAPPED, 0);
