@@ -88,7 +88,6 @@ namespace DorreZo
         public int FindTheUniversalControl(int ID)
         {
             Guid HIDGuid = System.Guid.Empty;
-            string devicePath;
             string[] devicePathName = new string[128];
 
             int Count;
@@ -105,7 +104,6 @@ namespace DorreZo
 
 
             HidApiDeclarations.HidD_GetHidGuid(ref HIDGuid);
-            devicePath = HIDGuid.ToString();
 
             if (_MyDeviceManagement.FindDeviceFromGuid(HIDGuid, ref devicePathName))
             {
@@ -194,8 +192,7 @@ namespace DorreZo
         {
             localMSG = msg;
             char[] sWriteMsg = new char[128];
-            char[] sWriteMsgDic = new char[128];
-            sWriteMsgDic = msg.ToCharArray();
+            char[] sWriteMsgDic = msg.ToCharArray();
 
             byte[] outputReportBuffer = new byte[9] { 0x00, 0, 0, 0, 0, 0, 0, 0, 0 };
             crc = 0xA1;
@@ -308,14 +305,9 @@ namespace DorreZo
 
         private bool CheckCRC(string Reply)
         {
-            byte[] bytRes = new byte[1];
-            char[] charsToTrim = { '0' };
-
-            bytRes[0] = 0x00;
-            charsToTrim[0] = (char)bytRes[0];
-            // The trim set is reset to NUL, so only trailing NUL padding is stripped. An all-NUL
-            // reply becomes empty and repchar[0] throws, which ReadSync's catch treats as a failed
-            // check.
+            char[] charsToTrim = { '\0' };
+            // Only trailing NUL padding is stripped. An all-NUL reply becomes empty and repchar[0]
+            // throws, which ReadSync's catch treats as a failed check.
             string cleanREP = Reply.TrimEnd(charsToTrim);
             char[] repchar = cleanREP.ToCharArray();
             // Replies starting with '7' are accepted without a checksum.
@@ -344,7 +336,7 @@ namespace DorreZo
             _replyFinished = false;
             do
             {
-                byte[] inputReportBuffer = new byte[(int)_TTHID.Capabilities.InputReportByteLength];
+                byte[] inputReportBuffer = new byte[_TTHID.Capabilities.InputReportByteLength];
                 Hid.InputReport INRpt = new Hid.InputReport();
 
                 INRpt.Read(_ReadHandle, _HIDHandle, _WriteHandle,ref _MyDeviceDetected, ref inputReportBuffer, out bool bRead);
