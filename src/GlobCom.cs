@@ -22,10 +22,10 @@ namespace DorreZo
 
         System.Timers.Timer timerTimeout;
 
-        private int _HIDHandle= new int();
-        private int _ReadHandle = new int();
-        private int _WriteHandle = new int();
-        private bool _MyDeviceDetected = new bool();
+        private int _HIDHandle;
+        private int _ReadHandle;
+        private int _WriteHandle;
+        private bool _MyDeviceDetected;
         private string _MyDevicePathName;
         private string _wholeReply;
         private bool _replyFinished;
